@@ -2,7 +2,8 @@
  * Holds the app's fixed identity and addresses, and derives the values other code reads from the
  * running assembly and the disk: the shown version, build number, update key, data folder and page
  * bundle folder. Scheme, Host and Origin compose into the address the embedded page loads from.
- * All values are set once, except PageBundled and Display, which are recomputed on every read.
+ * Environment variables can point the outside addresses elsewhere. All values are set once,
+ * except PageBundled and Display, which are recomputed on every read.
  */
 using System.Reflection;
 
@@ -14,14 +15,14 @@ internal static class AppInfo
   public const string Name = "Brown Bible Study";
   public const string Company = "Norbevio Development";
 
-  /// The studio website. The app's API calls are forwarded to it.
-  public const string WebBase = "https://study.charisdev.example";
+  /// The studio website. The app's API calls are forwarded to it. NORBEVIO_WEB_BASE points it elsewhere.
+  public static string WebBase { get; } = Environment.GetEnvironmentVariable("NORBEVIO_WEB_BASE") ?? "https://study.charisdev.example";
 
   /// The link scheme, registered under HKCU.
   public const string LinkScheme = "charisbiblestudy";
 
-  /// The update feed.
-  public const string FeedUrl = "https://downloads.charisdev.example/windows/appcast.xml";
+  /// The update feed. NORBEVIO_FEED_URL points it elsewhere.
+  public static string FeedUrl { get; } = Environment.GetEnvironmentVariable("NORBEVIO_FEED_URL") ?? "https://downloads.charisdev.example/windows/appcast.xml";
 
   /// The app's own scheme.
   public const string Scheme = "norbevio";

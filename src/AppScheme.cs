@@ -28,11 +28,10 @@ internal static class AppScheme
   /// One client for the app's whole life. HttpClient is the thing that is expensive to
   /// create per request, not cheap — new client, new socket, new TLS handshake, on the
   /// path of every API call.
-  private static readonly HttpClient Gateway = new(new SocketsHttpHandler
+  private static readonly HttpClient Gateway = new(new HttpClientHandler
   {
     // Chat completions are streamed, and a full answer can run for minutes.
-    AutomaticDecompression = DecompressionMethods.All,
-    PooledConnectionLifetime = TimeSpan.FromMinutes(5),
+    AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate,
   }) { Timeout = TimeSpan.FromMinutes(5) };
 
   /// What the app may say TO the studio: the signed-in person's bearer token,

@@ -47,13 +47,21 @@ internal sealed class CaptionBar : System.Windows.Forms.Control
 
     // At 96 DPI the strip is 184 by 32 pixels; at 150 percent each button is 69 wide, so 276 by
     // 48.
-    Size = new System.Drawing.Size(LogicalToDeviceUnits(ButtonWidth) * 4, LogicalToDeviceUnits(ButtonHeight));
+    Size = Scaled();
     Anchor = System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Right;
     Cursor = System.Windows.Forms.Cursors.Default;
 
     // The maximize glyph follows the window state, so a resize of the owner
     // repaints the bar.
     owner.Resize += (_, _) => Invalidate();
+  }
+
+  /// The strip's size at this DPI, read from a Graphics, which Mono's Windows Forms has as well.
+  private System.Drawing.Size Scaled()
+  {
+    using var g = CreateGraphics();
+    var s = g.DpiX / 96f;
+    return new((int)Math.Round(ButtonWidth * s) * 4, (int)Math.Round(ButtonHeight * s));
   }
 
   public void SetColors(System.Drawing.Color back, System.Drawing.Color text)
@@ -71,7 +79,7 @@ internal sealed class CaptionBar : System.Windows.Forms.Control
     // The strip stays hard against the right edge across a DPI change;
     // only the button size follows the new DPI.
     var right = Right;
-    Size = new System.Drawing.Size(LogicalToDeviceUnits(ButtonWidth) * 4, LogicalToDeviceUnits(ButtonHeight));
+    Size = Scaled();
     // Right is read before the resize because setting Size keeps Left fixed, which would pull the
     // strip away from the edge.
     Left = right - Width;
@@ -171,7 +179,7 @@ internal sealed class CaptionBar : System.Windows.Forms.Control
   {
     // s is the DPI scale; at 144 DPI it is 1.5, so h is 7.5, the glyph is 15 pixels wide, the pen
     // 1.5, and the menu bars sit 5.25 pixels apart.
-    var s = DeviceDpi / 96f;
+    var s = g.DpiX / 96f;
     using var pen = new System.Drawing.Pen(ink, Math.Max(1f, s));
     var cx = r.X + r.Width / 2f;
     var cy = r.Y + r.Height / 2f;

@@ -35,14 +35,15 @@ internal static class Frame
     // hit is a hit-test code, such as HTCAPTION to move or HTTOP, HTTOPLEFT and HTTOPRIGHT to
     // resize; the sent non-client press makes the system treat that area of the window as grabbed.
     ReleaseCapture();
-    SendMessage(f.Handle, WM_NCLBUTTONDOWN, hit, IntPtr.Zero);
+    SendMessage(f.Handle, WM_NCLBUTTONDOWN, (IntPtr)hit, IntPtr.Zero);
   }
 
   // Where the maximized frame overshoots the work area, per side:
   // SM_CXSIZEFRAME + SM_CXPADDEDBORDER, scaled to the window's DPI.
   public static int MaximizedInset(System.Windows.Forms.Form f)
   {
-    var dpi = (uint)f.DeviceDpi;
+    using var g = f.CreateGraphics();
+    var dpi = (uint)g.DpiX;
     return GetSystemMetricsForDpi(33 /* CXSIZEFRAME */, dpi) + GetSystemMetricsForDpi(92 /* CXPADDEDBORDER */, dpi);
   }
 

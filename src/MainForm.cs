@@ -657,7 +657,7 @@ internal sealed class MainForm : Form
             return n;
         }
 
-        if (v.TryGetValue(out double d) && double.IsFinite(d))
+        if (v.TryGetValue(out double d) && !double.IsNaN(d) && !double.IsInfinity(d))
         {
             // A fractional value is cut toward zero, so 12.9 becomes 12 and -1.5 becomes -1.
             return (long)d;

@@ -1,5 +1,5 @@
 /*
- * Downloads study modules from a fixed base address into a Modules folder under the app's data
+ * Downloads study modules from a base address into a Modules folder under the app's data
  * folder. Each module is streamed into a hidden partial file, which is renamed into place only
  * when its length and SHA-256 match. Running fetches are kept in a shared dictionary keyed by
  * versioned name, together with the cancellation source that Cancel triggers. Each entry removes
@@ -23,7 +23,8 @@ internal sealed class ModuleFiles
 {
     public static string Directory { get; } = Path.Combine(AppInfo.DataDir, "Modules");
 
-    private static readonly Uri Base = new("https://modules.example/");
+    /// NORBEVIO_MODULES_BASE points it elsewhere; it ends in a slash.
+    private static readonly Uri Base = new(Environment.GetEnvironmentVariable("NORBEVIO_MODULES_BASE") ?? "https://modules.example/");
     private static readonly Regex SafeName = new(@"^[a-z0-9][a-z0-9-]{0,40}(@[0-9]{1,9})?\.cbm\.gz$");
 
     public static bool IsSafeName(string name) => SafeName.IsMatch(name);
@@ -41,10 +42,9 @@ internal sealed class ModuleFiles
         // Automatic decompression is off, so the bytes counted and hashed are exactly the bytes
         // sent. The infinite timeout leaves long downloads to cancellation tokens, and text
         // requests set their own 60-second limit.
-        http = new HttpClient(new SocketsHttpHandler
+        http = new HttpClient(new HttpClientHandler
         {
             AutomaticDecompression = DecompressionMethods.None,
-            PooledConnectionLifetime = TimeSpan.FromMinutes(5),
         })
         {
             Timeout = Timeout.InfiniteTimeSpan,
@@ -118,7 +118,7 @@ internal sealed class ModuleFiles
             if (r.StatusCode != System.Net.HttpStatusCode.OK)
                 throw new ModuleError($"The download failed (HTTP {(int)r.StatusCode}).");
 
-            await using var input = await r.Content.ReadAsStreamAsync(stop);
+            using var input = await r.Content.ReadAsStreamAsync(stop);
             using var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
             var buffer = new byte[64 * 1024];
             long got = 0, expected = size;
@@ -127,7 +127,7 @@ internal sealed class ModuleFiles
             bool? packed = null;
             var lastReport = DateTime.MinValue;
 
-            await using (var output = new FileStream(partial, FileMode.Create, FileAccess.Write, FileShare.None, 64 * 1024, useAsync: true))
+            using (var output = new FileStream(partial, FileMode.Create, FileAccess.Write, FileShare.None, 64 * 1024, useAsync: true))
             {
                 while (true)
                 {

@@ -22,7 +22,6 @@ internal static class Program
     [STAThread]
     private static int Main(string[] args)
     {
-        Application.SetHighDpiMode(HighDpiMode.PerMonitorV2);
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
 
@@ -32,7 +31,7 @@ internal static class Program
         if (self >= 0)
             return SelfTest.Run(self + 1 < args.Length && !args[self + 1].StartsWith("--") ? args[self + 1] : null);
 
-        var link = args.FirstOrDefault(a => a.StartsWith(AppInfo.Scheme + ":", StringComparison.OrdinalIgnoreCase));
+        var link = args.FirstOrDefault(a => a.StartsWith(AppInfo.LinkScheme + ":", StringComparison.OrdinalIgnoreCase));
 
         // Because of using, the mutex is held until Main returns, so it marks the running copy for
         // its whole life. Local\ scopes it to the current session.
@@ -70,7 +69,7 @@ internal static class Program
     private static void ListenForOtherLaunches(MainForm form)
     {
         // Runs as a background thread, so it does not keep the process alive. Each pass serves one
-        // connection through a fresh single-instance, current-user pipe.
+        // connection through a fresh single-instance pipe named for the user.
         new Thread(() =>
         {
             while (true)
@@ -79,7 +78,7 @@ internal static class Program
                 {
                     using var pipe = new NamedPipeServerStream(
                         InstanceName, PipeDirection.In, 1,
-                        PipeTransmissionMode.Byte, PipeOptions.CurrentUserOnly);
+                        PipeTransmissionMode.Byte, PipeOptions.None);
                     pipe.WaitForConnection();
                     using var reader = new StreamReader(pipe);
                     var line = (reader.ReadLine() ?? "").Trim();
@@ -89,7 +88,7 @@ internal static class Program
                     // anything else only restores and activates the window.
                     form.BeginInvoke(() =>
                     {
-                        if (line.StartsWith(AppInfo.Scheme + ":", StringComparison.OrdinalIgnoreCase)) form.OpenLink(line);
+                        if (line.StartsWith(AppInfo.LinkScheme + ":", StringComparison.OrdinalIgnoreCase)) form.OpenLink(line);
                         else
                         {
                             if (form.WindowState == FormWindowState.Minimized) form.WindowState = FormWindowState.Normal;

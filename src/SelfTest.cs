@@ -42,7 +42,7 @@ internal static class SelfTest
         }
 
         WriteLog("Brown Bible Study " + AppInfo.Display);
-        Check(AppInfo.UpdateFeed.StartsWith("https://"), "update feed is https: " + AppInfo.UpdateFeed);
+        Check(AppInfo.FeedUrl.StartsWith("https://"), "update feed is https: " + AppInfo.FeedUrl);
         Check(AppInfo.Version != "0.0.0", "version set by scripts/version.sh");
         // These checks run only when NORBEVIO_RELEASE is exactly 1.
         if (Environment.GetEnvironmentVariable("NORBEVIO_RELEASE") == "1")
@@ -82,8 +82,19 @@ internal static class SelfTest
 
             Check(true, "page loaded into WebView2");
 
+            // The page is loaded afresh, then asked for its checks; no answer within a minute fails
+            // the run.
+            var r = form.ReloadForSelfTest() && await WaitForFormReady()
+                ? await form.RunPageSelfTest(TimeSpan.FromMinutes(1)) : null;
+            if (r is null)
+            {
+                WriteLog("FAIL page self-test: " + (form.LoadError ?? "no answer in time"));
+                failures++;
+                form.Close();
+                return;
+            }
+
             // Each key read below is one flag in the page's JSON reply.
-            var r = await form.SelfTest();
             // A check passes only when its key holds the JSON value true. A missing key, a string
             // or a number fails it.
             bool ok(string key) => Bool(r, key);

@@ -59,7 +59,7 @@ internal static class Updater
 
         try
         {
-            win_sparkle_set_appcast_url("https://downloads.galberex.example/windows/appcast.xml");
+            win_sparkle_set_appcast_url(AppInfo.FeedUrl);
             // Any result other than 1 means the key was rejected, so init is never reached and
             // UnavailableReason stays set.
             if (win_sparkle_set_eddsa_public_key(AppInfo.UpdatesKey) != 1)
