@@ -795,7 +795,9 @@ internal sealed class MainForm : Form
         // A non-zero WParam means LParam points to the proposed client rectangle. The default
         // handling insets it for the frame. Its left, right and bottom edges are kept, but the top
         // is moved back to the window's own top, so no title bar is drawn above the page.
-        if (m.Msg == 0x0083 /* WM_NCCALCSIZE */ && m.WParam != IntPtr.Zero)
+        // Only Windows draws the frame this way; elsewhere the window manager keeps the title bar
+        // outside the client, so moving the top would push the page above the window.
+        if (m.Msg == 0x0083 /* WM_NCCALCSIZE */ && m.WParam != IntPtr.Zero && Environment.OSVersion.Platform == PlatformID.Win32NT)
         {
             Frame.RECT before = Marshal.PtrToStructure<Frame.RECT>(m.LParam);
             base.WndProc(ref m);

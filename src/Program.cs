@@ -53,9 +53,10 @@ internal static class Program
 
     private static void HandOver(string link)
     {
+        // Off Windows there is no user32, and the link is still sent.
+        try { AllowSetForegroundWindow(-1); } catch (EntryPointNotFoundException) { } catch (DllNotFoundException) { }
         try
         {
-            AllowSetForegroundWindow(-1);
             using var client = new NamedPipeClientStream(".", InstanceName, PipeDirection.Out);
             // Waits up to three seconds. If the first copy has not opened its pipe yet, the
             // failure is swallowed and this launch exits anyway.

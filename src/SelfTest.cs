@@ -23,8 +23,9 @@ internal static class SelfTest
     /// </summary>
     public static int Run(string? reportPath)
     {
-        // The output console is attached first so the report reaches the invoking terminal.
-        AttachConsole(-1);
+        // The output console is attached first so the report reaches the invoking terminal; off
+        // Windows there is no kernel32 and the output already goes to the terminal.
+        try { AttachConsole(-1); } catch (EntryPointNotFoundException) { } catch (DllNotFoundException) { }
 
         var report = new StringBuilder();
         int failures = 0;
