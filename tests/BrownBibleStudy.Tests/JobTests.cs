@@ -65,4 +65,98 @@ public class JobTests
         back.PerformClick();
         Assert.That(App.LastScript(form), Is.EqualTo("window.norbevioCommand && window.norbevioCommand(\"back\")"));
     }
+
+    [Test]
+    public void MenuShowsAboutAndUpdatesAndExits()
+    {
+        using var form = App.Open();
+        var about = App.AnswerNextDialog(DialogResult.OK);
+        App.MenuItem(form, "&About Brown Bible Study").PerformClick();
+        Assert.That(App.Pump(() => about.IsCompleted) && about.Result == "About Brown Bible Study");
+        // A development build says why it does not update, in place of a check.
+        var updates = App.AnswerNextDialog(DialogResult.OK);
+        App.MenuItem(form, "Check for &Updates…").PerformClick();
+        Assert.That(App.Pump(() => updates.IsCompleted) && updates.Result == "Updates");
+        App.MenuItem(form, "E&xit").PerformClick();
+        Assert.That(App.Pump(() => form.IsDisposed || !form.Visible));
+    }
+
+    [Test]
+    public void ModulesAreListedDownloadedAndRemoved()
+    {
+        using var form = App.Open();
+        var list = App.Request(form, 1, "modules.fetchList");
+        Assert.That(list, Does.StartWith("window.__norbevioReply && window.__norbevioReply(1, true, ").And.Contain("kjv-sample.cbm.gz"));
+        var kjv = JsonNode.Parse(File.ReadAllText(Path.Combine(Harness.Modules, "modules.json")))!["modules"]![0]!.ToJsonString();
+        Assert.That(App.Request(form, 2, "modules.download", kjv), Does.EndWith("(2, true, \"kjv-sample@3.cbm.gz\")"));
+        Assert.That(App.Pump(() => App.Core(form).ExecutedScripts.Any(s => s.Contains("\"modules.progress\", {\"file\":\"kjv-sample.cbm.gz\",\"got\":107,\"total\":107}"))));
+        Assert.That(App.Request(form, 3, "modules.list"), Does.Contain("{\"name\":\"kjv-sample@3.cbm.gz\",\"size\":107}"));
+        // The page reads a downloaded module through the app's scheme.
+        Assert.That(App.Core(form).Fetch("norbevio://app/downloads/kjv-sample@3.cbm.gz").Result.StatusCode, Is.EqualTo(200));
+        Assert.That(App.Request(form, 4, "modules.remove", "{\"name\":\"kjv-sample@3.cbm.gz\"}"), Does.EndWith("(4, true, true)"));
+        Assert.That(App.Request(form, 5, "modules.list"), Does.EndWith("(5, true, [])"));
+    }
+
+    [Test]
+    public void ModuleDownloadStopsWhenCancelled()
+    {
+        using var form = App.Open();
+        App.Post(form, """{"type":"request","data":{"id":1,"op":"modules.download","args":{"file":"slow.cbm.gz","build":1,"sha256":"","size":10}}}""");
+        Assert.That(App.Request(form, 2, "modules.cancel", "{\"file\":\"slow.cbm.gz\"}"), Does.EndWith("(2, true, true)"));
+        Assert.That(App.Pump(() => App.Core(form).ExecutedScripts.Any(s => s.EndsWith("(1, false, \"Stopped.\")"))));
+        Assert.That(Directory.GetFiles(ModuleFiles.Directory, ".slow*"), Is.Empty);
+    }
+
+    [Test]
+    public void UpdatesReportADevelopmentBuild()
+    {
+        using var form = App.Open();
+        var status = App.Request(form, 1, "updates.status");
+        Assert.That(status, Does.Contain("\"available\":false,\"reason\":\"This is a development build; it does not update itself.\",\"auto\":false,\"lastCheck\":0,\"version\":\"1.0.0 (1)\""));
+        Assert.That(App.Request(form, 2, "updates.check"), Does.EndWith("(2, false, \"This is a development build; it does not update itself.\")"));
+        Assert.That(App.Request(form, 3, "updates.setAuto", "{\"on\":true}"), Does.EndWith("(3, true, true)"));
+        Assert.That(App.Request(form, 4, "updates.status"), Does.Contain("\"auto\":false"));
+    }
+
+    [Test]
+    public void UnknownRequestIsRefused()
+    {
+        using var form = App.Open();
+        Assert.That(App.Request(form, 9, "nope"), Is.EqualTo("window.__norbevioReply && window.__norbevioReply(9, false, \"unknown request nope\")"));
+    }
+
+    [Test]
+    public void FrameMessagesColourTheCaptionAndOpenTheMenu()
+    {
+        // Maximising needs a window manager, and drag and resize need Windows' user32, so only
+        // the colours and the menu are seen here.
+        using var form = App.Open();
+        App.Post(form, """{"type":"frame","data":{"op":"chrome","bg":"rgb(237, 230, 214)","fg":"rgb(40 40 40)"}}""");
+        Assert.That(form.TopBarColor, Is.EqualTo(Color.FromArgb(237, 230, 214)));
+        // Both colours must parse, or the old ones stay.
+        App.Post(form, """{"type":"frame","data":{"op":"chrome","bg":"rgb(1, 2, 3)","fg":"black"}}""");
+        Assert.That(form.BackColor, Is.EqualTo(Color.FromArgb(237, 230, 214)));
+
+        var menu = (ContextMenuStrip)App.Field(form, "menu");
+        App.Post(form, """{"type":"frame","data":{"op":"menu"}}""");
+        Assert.That(menu.Visible && menu.Items[0].Selected);
+        menu.Close();
+    }
+
+    [Test]
+    public void NavigationKeepsTheAppInsideAndEverythingElseOutside()
+    {
+        using var form = App.Open();
+        var core = App.Core(form);
+        App.Post(form, "{\"type\":\"ready\"}");
+        core.Navigate("https://example.org/", isUserInitiated: true);
+        core.Navigate("ftp://example.org/");
+        Assert.That(core.Source, Is.EqualTo(App.Page));
+        Assert.That(form.Ready, "only app pages load the app afresh");
+        // An app deep link in the page opens through OpenLink.
+        core.Navigate("charisbiblestudy://open?ref=John%203.16");
+        Assert.That(core.Source, Is.EqualTo(App.Page + "#John%203.16"));
+        // No popup window ever opens.
+        Assert.That(core.OpenWindow("https://example.org/") && core.OpenWindow(App.Page));
+    }
 }
