@@ -123,7 +123,8 @@ internal static class App
             timer.Dispose();
             if (typed != null) Boxes(dialog).First().Text = typed;
             shown.SetResult(dialog.Text);
-            dialog.DialogResult = result;
+            if (result == DialogResult.OK && dialog.AcceptButton is { } ok) ok.PerformClick();
+            else dialog.DialogResult = result;
         };
         timer.Start();
         return shown.Task;

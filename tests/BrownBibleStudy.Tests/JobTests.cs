@@ -159,4 +159,92 @@ public class JobTests
         // No popup window ever opens.
         Assert.That(core.OpenWindow("https://example.org/") && core.OpenWindow(App.Page));
     }
+
+    [Test]
+    public void DeepLinksOpenAtStartAndFromASecondLaunch()
+    {
+        using var form = App.Open("charisbiblestudy://open?ref=Gen%201.1");
+        Assert.That(App.Core(form).Source, Is.EqualTo(App.Page + "#Gen%201.1"));
+        // A second launch hands its link over the pipe; named mutexes are per process under Mono,
+        // so both ends run here.
+        App.Call(typeof(Program), "ListenForOtherLaunches", form);
+        App.Call(typeof(Program), "HandOver", "charisbiblestudy://auth?code=7");
+        Assert.That(App.Pump(() => App.Core(form).Source == App.Page + "?code=7"));
+    }
+
+    [Test]
+    public void StartRegistersTheLinkScheme()
+    {
+        using var form = App.Open();
+        Assert.That(LinkScheme.Registered(), Is.EqualTo(LinkScheme.Command));
+    }
+
+    [Test]
+    public void DownloadsAskWhereToSave()
+    {
+        using var form = App.Open();
+        var saved = App.AnswerNextDialog(DialogResult.OK);
+        var download = App.Core(form).Download(Path.Combine(Harness.Temp, "notes.docx"));
+        Assert.That(App.Pump(() => download.IsCompleted));
+        Assert.That(download.Result.Handled && download.Result.ResultFilePath.EndsWith("notes.docx"));
+
+        App.AnswerNextDialog(DialogResult.Cancel);
+        download = App.Core(form).Download(Path.Combine(Harness.Temp, "notes.docx"));
+        Assert.That(App.Pump(() => download.IsCompleted) && download.Result.Cancel);
+    }
+
+    [Test]
+    public void ScriptDialogsBecomeNativeDialogs()
+    {
+        using var form = App.Open();
+        var core = App.Core(form);
+        var shown = App.AnswerNextDialog(DialogResult.OK);
+        var alert = core.Dialog(CoreWebView2ScriptDialogKind.Alert, "Saved.");
+        Assert.That(App.Pump(() => alert.IsCompleted) && shown.Result == "Brown Bible Study");
+
+        App.AnswerNextDialog(DialogResult.Cancel);
+        var confirm = core.Dialog(CoreWebView2ScriptDialogKind.Confirm, "Leave?");
+        Assert.That(App.Pump(() => confirm.IsCompleted) && !confirm.Result.Accepted);
+
+        App.AnswerNextDialog(DialogResult.OK, "John 3");
+        var prompt = core.Dialog(CoreWebView2ScriptDialogKind.Prompt, "Go to", "Gen 1");
+        Assert.That(App.Pump(() => prompt.IsCompleted) && prompt.Result.Accepted);
+        Assert.That(prompt.Result.ResultText, Is.EqualTo("John 3"));
+
+        // A cancelled prompt gives no text, even with text typed.
+        App.AnswerNextDialog(DialogResult.Cancel, "typed");
+        Assert.That(Prompt.Ask(form, "Go to", ""), Is.Null);
+    }
+
+    [Test]
+    public void PageRecoversFromARendererCrashButNotFromLosingTheBrowser()
+    {
+        using var form = App.Open();
+        var core = App.Core(form);
+        App.Post(form, "{\"type\":\"ready\"}");
+        core.Navigate("charisbiblestudy://open?ref=Ps%2023");
+        App.Post(form, "{\"type\":\"ready\"}");
+        core.Fail(CoreWebView2ProcessFailedKind.RenderProcessExited);
+        Assert.That(!form.Ready && core.Source == App.Page && form.LoadError == null);
+
+        core.Fail(CoreWebView2ProcessFailedKind.BrowserProcessExited);
+        Assert.That(form.LoadError, Does.StartWith("The app's window stopped"));
+    }
+
+    [Test]
+    public void WindowReopensWhereItWasClosed()
+    {
+        var place = Path.Combine(AppInfo.DataDir, "window.json");
+        try
+        {
+            using (var form = App.Open())
+            {
+                form.Bounds = new Rectangle(30, 40, 900, 600);
+                form.Close();
+            }
+            using var again = new MainForm(null, false);
+            Assert.That(again.Bounds, Is.EqualTo(new Rectangle(30, 40, 900, 600)));
+        }
+        finally { File.Delete(place); }
+    }
 }
