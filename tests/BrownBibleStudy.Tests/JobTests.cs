@@ -247,4 +247,30 @@ public class JobTests
         }
         finally { File.Delete(place); }
     }
+
+    [Test]
+    public void SelfTestWritesItsReportAndFailsOnAFailedCheck()
+    {
+        // The page answers as the full reader would, with one check failed.
+        var keys = "version verses reference bookInfo locPatterns locBack locKey locMenu locBeforeLoad locLoad pathBehavior prefetch trap linkTrap wild frameReached webuiVisual versionsList bibleSyncField beSelectable";
+        var answer = new JsonObject { ["epubVersion"] = "3.3" };
+        foreach (var key in keys.Split(' ')) answer[key] = key != "trap";
+        var page = new System.Windows.Forms.Timer { Interval = 50 };
+        page.Tick += (_, _) =>
+        {
+            if (Application.OpenForms.OfType<MainForm>().FirstOrDefault() is not { } form || App.Core(form) is null) return;
+            if (!form.Ready) App.Post(form, "{\"type\":\"ready\"}");
+            else if (App.Core(form).ExecutedScripts.LastOrDefault()?.Contains("norbevioCommand('selfTest')") == true)
+                App.Post(form, new JsonObject { ["type"] = "selfTest", ["data"] = answer.DeepClone() }.ToJsonString());
+        };
+        page.Start();
+        var report = Path.Combine(Harness.Temp, "self-test.txt");
+
+        Assert.That(SelfTest.Run(report), Is.EqualTo(1));
+        page.Dispose();
+        var lines = File.ReadAllLines(report);
+        Assert.That(lines, Does.Contain("ok   page loaded into WebView2").And.Contain("ok   API EpubVersion = 3.3"));
+        Assert.That(lines, Does.Contain("FAIL signals: trap (base href stripped)"));
+        Assert.That(lines.Last(), Is.EqualTo("self-test: 1 failed"));
+    }
 }
