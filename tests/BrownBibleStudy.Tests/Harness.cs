@@ -57,7 +57,7 @@ public class Harness
 
     public static void StopStudio()
     {
-        foreach (var p in servers.Where(p => p.StartInfo.Arguments.Contains("server.py"))) { p.Kill(); p.WaitForExit(); }
+        foreach (var p in servers.Where(p => p.StartInfo.Arguments.Contains("server.py")).ToList()) { p.Kill(); p.WaitForExit(); servers.Remove(p); }
     }
 }
 
