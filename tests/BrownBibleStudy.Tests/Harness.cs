@@ -14,12 +14,13 @@ public class Harness
 {
     public static string Temp = "", Modules = "";
     public static int StudioPort;
+    static string root = "";
     static readonly List<Process> servers = new();
 
     [OneTimeSetUp]
     public void Start()
     {
-        var root = TestContext.CurrentContext.TestDirectory;
+        root = TestContext.CurrentContext.TestDirectory;
         while (!Directory.Exists(Path.Combine(root, "stubs"))) root = Path.GetDirectoryName(root)!;
         Temp = Path.Combine(Path.GetTempPath(), "bbs-tests-" + Guid.NewGuid().ToString("N"));
         Modules = Path.Combine(Temp, "modules");
@@ -29,7 +30,7 @@ public class Harness
         Process.Start("mkfifo", Path.Combine(Modules, "slow.cbm.gz")).WaitForExit();
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Temp, "data"));
         Environment.SetEnvironmentVariable("NORBEVIO_MODULES_BASE", $"http://127.0.0.1:{Serve("-m http.server {0} --bind 127.0.0.1 -d " + Modules)}/");
-        StudioPort = Serve(Path.Combine(root, "stubs", "studio", "server.py") + " {0}");
+        StudioPort = StartStudio();
         Environment.SetEnvironmentVariable("NORBEVIO_WEB_BASE", $"http://127.0.0.1:{StudioPort}");
     }
 
@@ -54,6 +55,8 @@ public class Harness
         Assert.That(App.Pump(() => { try { new TcpClient("127.0.0.1", port).Close(); return true; } catch (SocketException) { return false; } }));
         return port;
     }
+
+    public static int StartStudio(int port = 0) => Serve(Path.Combine(root, "stubs", "studio", "server.py") + " {0}", port);
 
     public static void StopStudio()
     {

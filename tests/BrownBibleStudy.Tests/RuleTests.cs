@@ -38,7 +38,7 @@ public class RuleTests
             Assert.That(api.Result.StatusCode, Is.EqualTo(502));
             Assert.That(new StreamReader(api.Result.Content).ReadToEnd(), Does.StartWith("{\"error\":\"unreachable\",\"message\":\"Norbevio's AI could not be reached ("));
         }
-        finally { Harness.Serve(Path.Combine(TestContext.CurrentContext.TestDirectory, "../../../../../stubs/studio/server.py") + " {0}", Harness.StudioPort); }
+        finally { Harness.StartStudio(Harness.StudioPort); }
     }
 
     static string Fails(Task<string> download) => Assert.ThrowsAsync<ModuleError>(async () => await download)!.Message;
