@@ -44,7 +44,7 @@ internal static class Frame
   {
     using var g = f.CreateGraphics();
     var dpi = (uint)g.DpiX;
-    return GetSystemMetricsForDpi(33 /* CXSIZEFRAME */, dpi) + GetSystemMetricsForDpi(92 /* CXPADDEDBORDER */, dpi);
+    return GetSystemMetricsForDpi(32 /* CXSIZEFRAME */, dpi) + GetSystemMetricsForDpi(92 /* CXPADDEDBORDER */, dpi);
   }
 
   // Rounded corners from the DWM frame itself. Failure (no DWM, old build) is just square.

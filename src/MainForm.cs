@@ -198,8 +198,9 @@ internal sealed class MainForm : Form
         core.NavigationCompleted += (_, e) =>
         {
             // A failed navigation counts as a load error only while the page has not reported
-            // ready; a later failure leaves the working page in place.
-            if (!e.IsSuccess && !Ready)
+            // ready; a later failure leaves the working page in place. A navigation cancelled
+            // here, such as an app deep link handed to OpenLink, is no load error.
+            if (!e.IsSuccess && !Ready && e.WebErrorStatus != CoreWebView2WebErrorStatus.OperationCanceled)
             {
                 Fail($"The page could not load ({e.WebErrorStatus}).");
             }
@@ -691,6 +692,8 @@ internal sealed class MainForm : Form
         {
             case "ready":
                 LoadError = null;
+                notice.Visible = false;
+                web.Visible = true;
                 SetReady(true);
                 break;
             case "request":

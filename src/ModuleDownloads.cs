@@ -93,13 +93,14 @@ internal sealed class ModuleFiles
 
         // The versioned file is what is stored, and only one fetch runs per name at a time.
         var name = file.Replace(".cbm.gz", $"@{build}.cbm.gz");
-        return running.GetOrAdd(name, key =>
+        // The lock lets one factory run per name, and holds the removal back until the entry is stored.
+        lock (running) return running.GetOrAdd(name, key =>
         {
             var stop = new CancellationTokenSource();
             var task = Task.Run(() => Fetch(file, name, sha256, size, contentSha256, contentSize, progress, stop.Token));
             // Runs however the fetch ends. It frees the name for a later fetch and disposes the
             // cancellation source.
-            _ = task.ContinueWith(t => { running.TryRemove(key, out _); stop.Dispose(); }, TaskScheduler.Default);
+            _ = task.ContinueWith(t => { lock (running) running.TryRemove(key, out _); stop.Dispose(); }, TaskScheduler.Default);
             return (task, stop);
         }).Task;
     }
@@ -163,9 +164,9 @@ internal sealed class ModuleFiles
             // Catches a short stream; an overrun has already thrown inside the loop.
             if (got != expected) throw new ModuleError($"The download was {got} bytes, not {expected}.");
             var digest = Convert.ToHexString(hash.GetHashAndReset()).ToLowerInvariant();
-            // An uncompressed stream is checked against contentSha256 and is refused when that is
-            // missing. Otherwise sha256 is used. Lowercasing both sides makes hex case irrelevant.
-            var want = packed == false ? contentSha256?.ToLowerInvariant() : sha256!.ToLowerInvariant();
+            // An uncompressed stream is checked against contentSha256, otherwise sha256 is used,
+            // and a missing one is refused. Lowercasing both sides makes hex case irrelevant.
+            var want = packed == false ? contentSha256?.ToLowerInvariant() : sha256?.ToLowerInvariant();
             if (want == null || digest != want)
                 throw new ModuleError("The download did not match its checksum, so it was not kept.");
 

@@ -98,7 +98,9 @@ internal static class Program
                     });
                 }
                 catch (ObjectDisposedException) { break; }
-                catch (InvalidOperationException) { break; }
+                catch (InvalidOperationException) when (form.IsDisposed) { break; }
+                // Before the window has its handle, that launch is dropped and the next is served.
+                catch (InvalidOperationException) { }
                 catch (IOException) { Thread.Sleep(200); }
             }
         }) { IsBackground = true, Name = "other launches" }.Start();

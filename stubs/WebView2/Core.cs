@@ -46,7 +46,7 @@ namespace Microsoft.Web.WebView2.Core
     public enum CoreWebView2WebResourceContext { All }
     public enum CoreWebView2ProcessFailedKind { BrowserProcessExited, RenderProcessExited, RenderProcessUnresponsive, FrameRenderProcessExited }
     public enum CoreWebView2ScriptDialogKind { Alert, Confirm, Prompt, Beforeunload }
-    public enum CoreWebView2WebErrorStatus { Unknown, CannotConnect }
+    public enum CoreWebView2WebErrorStatus { Unknown, CannotConnect, OperationCanceled }
 
     public class CoreWebView2Settings
     {
@@ -191,12 +191,16 @@ namespace Microsoft.Web.WebView2.Core
         }
 
         /// Raises NavigationStarting and, unless a handler cancels, loads the document through
-        /// the request handlers and raises NavigationCompleted with the outcome.
+        /// the request handlers; NavigationCompleted gives the outcome, a cancel included.
         public async void Navigate(string uri, bool isUserInitiated = false)
         {
             var starting = new CoreWebView2NavigationStartingEventArgs { Uri = uri, IsUserInitiated = isUserInitiated };
             NavigationStarting?.Invoke(this, starting);
-            if (starting.Cancel) return;
+            if (starting.Cancel)
+            {
+                NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs { WebErrorStatus = CoreWebView2WebErrorStatus.OperationCanceled });
+                return;
+            }
             var response = await Fetch(uri);
             var ok = response != null && response.StatusCode < 400;
             if (ok) Source = uri;

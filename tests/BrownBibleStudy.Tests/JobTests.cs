@@ -17,6 +17,9 @@ public class JobTests
             // A page that fails to load before the page is ready replaces the view with the notice.
             App.Core(form).Navigate("norbevio://app/missing.html");
             Assert.That(form.LoadError, Does.StartWith("The page could not load"));
+            // The page reporting ready afterwards brings it back in place of the notice.
+            App.Post(form, "{\"type\":\"ready\"}");
+            Assert.That(((Control)App.Field(form, "web")).Visible && !((Control)App.Field(form, "notice")).Visible);
         }
 
         var page = Path.Combine(AppInfo.WebRoot, "index.html");
@@ -156,6 +159,7 @@ public class JobTests
         // An app deep link in the page opens through OpenLink.
         core.Navigate("charisbiblestudy://open?ref=John%203.16");
         Assert.That(core.Source, Is.EqualTo(App.Page + "#John%203.16"));
+        Assert.That(form.LoadError, Is.Null, "the cancelled navigation is no load error");
         // No popup window ever opens.
         Assert.That(core.OpenWindow("https://example.org/") && core.OpenWindow(App.Page));
     }
