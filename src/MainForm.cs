@@ -709,7 +709,7 @@ internal sealed class MainForm : Form
                 }
                 break;
             case "frame":
-                Frame_(message?["data"] as JsonObject);
+                HandleFrame(message?["data"] as JsonObject);
                 break;
             case "selfTest":
                 // DeepClone detaches the data from the parsed message, so the caller gets a tree
@@ -720,7 +720,7 @@ internal sealed class MainForm : Form
     }
 
     /// <summary>What the top bar's window buttons need to know.</summary>
-    private void Frame_(JsonObject? d)
+    private void HandleFrame(JsonObject? d)
     {
         // Null data is treated as empty, so its op is null and matches no case.
         d ??= new JsonObject();
