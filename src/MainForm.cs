@@ -228,7 +228,7 @@ internal sealed class MainForm : Form
                 or CoreWebView2ProcessFailedKind.FrameRenderProcessExited)
             {
                 SetReady(false);
-                core.Navigate("norbevio://app/index.html");
+                core.Navigate(AppInfo.StartUrl);
                 return;
             }
 
@@ -255,7 +255,7 @@ internal sealed class MainForm : Form
         // lets later OpenLink calls navigate directly.
         string? target = pendingLink is not null ? LinkTarget(pendingLink) : null;
         pendingLink = null;
-        core.Navigate(target ?? "norbevio://app/index.html");
+        core.Navigate(target ?? AppInfo.StartUrl);
     }
 
     /// <summary>Self-test: loads the page afresh; false outside self-test mode or before the view has started.</summary>
@@ -269,7 +269,7 @@ internal sealed class MainForm : Form
 
         // Disables page commands until the reloaded page reports ready again.
         SetReady(false);
-        core.Navigate("norbevio://app/index.html");
+        core.Navigate(AppInfo.StartUrl);
         return true;
     }
 
@@ -307,8 +307,8 @@ internal sealed class MainForm : Form
             ["device"] = "computer",
             ["features"] = new JsonArray("updates"),
             ["version"] = AppInfo.Version + " (" + AppInfo.Build + ")",
-            ["apiBase"] = "norbevio://app",
-            ["authRedirect"] = "charisbiblestudy://auth",
+            ["apiBase"] = AppInfo.Origin,
+            ["authRedirect"] = AppInfo.LinkScheme + "://auth",
         };
         // In the raw string, $$ keeps single braces as plain JavaScript and interpolates only
         // {{…}}. The script does nothing in child frames. It freezes the info object and adds
@@ -682,7 +682,7 @@ internal sealed class MainForm : Form
             return;
         }
 
-        if (e.Source is null || !e.Source.StartsWith("norbevio://app/", StringComparison.OrdinalIgnoreCase))
+        if (e.Source is null || !e.Source.StartsWith(AppInfo.Origin + "/", StringComparison.OrdinalIgnoreCase))
         {
             return; // only the app's own pages speak to this app
         }
@@ -727,9 +727,8 @@ internal sealed class MainForm : Form
         switch (Str(d, "op"))
         {
             case "drag":
-                // The same hit-test codes Windows uses for a title bar and its edges are passed
-                // on, as the comments beside each call name them.
-                Frame.Begin(this, 2); // HTCAPTION
+                // The same hit-test codes Windows uses for a title bar and its edges are passed on.
+                Frame.Begin(this, Frame.HTCAPTION);
                 break;
             case "max":
                 CaptionBar.ToggleMaximize(this);
@@ -739,7 +738,7 @@ internal sealed class MainForm : Form
                 // also hides the strip while the window is maximized.
                 if (WindowState == FormWindowState.Normal)
                 {
-                    Frame.Begin(this, Str(d, "edge") == "topleft" ? 13 : 12); // HTTOPLEFT / HTTOP
+                    Frame.Begin(this, Str(d, "edge") == "topleft" ? Frame.HTTOPLEFT : Frame.HTTOP);
                 }
                 break;
             case "menu":
@@ -800,7 +799,7 @@ internal sealed class MainForm : Form
         // is moved back to the window's own top, so no title bar is drawn above the page.
         // Only Windows draws the frame this way; elsewhere the window manager keeps the title bar
         // outside the client, so moving the top would push the page above the window.
-        if (m.Msg == 0x0083 /* WM_NCCALCSIZE */ && m.WParam != IntPtr.Zero && Environment.OSVersion.Platform == PlatformID.Win32NT)
+        if (m.Msg == Frame.WM_NCCALCSIZE && m.WParam != IntPtr.Zero && Environment.OSVersion.Platform == PlatformID.Win32NT)
         {
             Frame.RECT before = Marshal.PtrToStructure<Frame.RECT>(m.LParam);
             base.WndProc(ref m);
@@ -819,7 +818,7 @@ internal sealed class MainForm : Form
 
     // --- links, downloads and the page's dialogs -----------------------------
 
-    private static bool IsAppUrl(string url) => url.StartsWith("norbevio://app/", StringComparison.OrdinalIgnoreCase);
+    private static bool IsAppUrl(string url) => url.StartsWith(AppInfo.Origin + "/", StringComparison.OrdinalIgnoreCase);
 
     /// <summary>Web and mail links, which open outside the app.</summary>
     private static bool IsOutsideLink(string url)
@@ -855,7 +854,7 @@ internal sealed class MainForm : Form
         // outside links open only when the user started the navigation, so script redirects open
         // nothing. Any other scheme is dropped.
         e.Cancel = true;
-        if (uri.StartsWith("charisbiblestudy:", StringComparison.OrdinalIgnoreCase))
+        if (uri.StartsWith(AppInfo.LinkScheme + ":", StringComparison.OrdinalIgnoreCase))
         {
             OpenLink(uri);
             return;
@@ -913,7 +912,7 @@ internal sealed class MainForm : Form
     private static string? LinkTarget(string link)
     {
         if (!Uri.TryCreate(link, UriKind.Absolute, out Uri? uri)
-            || !string.Equals(uri.Scheme, "charisbiblestudy", StringComparison.OrdinalIgnoreCase))
+            || !string.Equals(uri.Scheme, AppInfo.LinkScheme, StringComparison.OrdinalIgnoreCase))
         {
             return null;
         }
@@ -921,11 +920,11 @@ internal sealed class MainForm : Form
         switch (uri.Host.ToLowerInvariant())
         {
             case "auth":
-                return "norbevio://app/index.html" + uri.Query + uri.Fragment;
+                return AppInfo.StartUrl + uri.Query + uri.Fragment;
             case "open":
                 if (uri.Fragment.Length > 1)
                 {
-                    return "norbevio://app/index.html" + uri.Fragment;
+                    return AppInfo.StartUrl + uri.Fragment;
                 }
                 break;
             default:
@@ -937,8 +936,8 @@ internal sealed class MainForm : Form
         // start page opens.
         string? reference = HttpUtility.ParseQueryString(uri.Query)["ref"];
         return !string.IsNullOrEmpty(reference)
-            ? "norbevio://app/index.html#" + Uri.EscapeDataString(reference).Replace("%2E", ".")
-            : "norbevio://app/index.html";
+            ? AppInfo.StartUrl + "#" + Uri.EscapeDataString(reference).Replace("%2E", ".")
+            : AppInfo.StartUrl;
     }
 
     private void OnDownloadStarting(object? sender, CoreWebView2DownloadStartingEventArgs e)

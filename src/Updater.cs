@@ -67,7 +67,7 @@ internal static class Updater
                 UnavailableReason = "The updater's key is not valid.";
                 return;
             }
-            win_sparkle_set_app_details("Norbevio Development", "Brown Bible Study", AppInfo.Version);
+            win_sparkle_set_app_details(AppInfo.Company, AppInfo.Name, AppInfo.Version);
             win_sparkle_set_app_build_version(AppInfo.Build);
             win_sparkle_set_registry_path(@"Software\Norbevio Development\Brown Bible Study\WinSparkle");
 
