@@ -336,7 +336,7 @@ internal sealed class MainForm : Form
                 window.norbevioCommand(cmd);
               }, true);
 
-              // The top bar is the window's title bar (docs/DESKTOP_APPS.md §6a, option A).
+              // The top bar is the window's title bar.
               var CAPTION_W = 184;
               var frame = function (op, more) { var d = more || {}; d.op = op; info.post('frame', d); };
               var interactive = 'button,a,input,select,textarea,label,summary,form,[role],[contenteditable],.pick,kbd';
