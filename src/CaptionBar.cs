@@ -5,7 +5,6 @@
  * pressed on acts on the owner form or raises MenuClicked. Size and glyph strokes scale with the
  * control's DPI.
  */
-using System.Runtime.InteropServices;
 
 namespace Norbevio.Windows;
 
