@@ -682,7 +682,7 @@ internal sealed class MainForm : Form
             return;
         }
 
-        if (e.Source is null || !e.Source.StartsWith(AppInfo.Origin + "/", StringComparison.OrdinalIgnoreCase))
+        if (e.Source is null || !IsAppUrl(e.Source))
         {
             return; // only the app's own pages speak to this app
         }
